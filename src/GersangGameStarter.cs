@@ -50,9 +50,10 @@ namespace GersangGameStarter
                 }
                 CancellationTokenSource cancellation = new CancellationTokenSource();
                 IPEndPoint endpoint1 = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 1818);
-                WebSocketListener server = new WebSocketListener(endpoint1);
-                var rfc6455 = new vtortola.WebSockets.WebSocketFactoryRfc6455();
-                server.Standards.RegisterStandard(rfc6455);
+                var options = new WebSocketListenerOptions();
+                var rfc6455 = new vtortola.WebSockets.Rfc6455.WebSocketFactoryRfc6455();
+                options.Standards.Add(rfc6455);
+                WebSocketListener server = new WebSocketListener(endpoint1, options);
                 server.StartAsync();
                 Task serverTask = Task.Run(() => AcceptWebSocketClientsAsync(server, cancellation.Token));
                 Thread.Sleep(10000);
@@ -99,7 +100,7 @@ namespace GersangGameStarter
                         FindGamePathRegistry(m_strServer);
                         if (ws != null)
                         {
-                            ws.WriteString("OK");
+                            await ws.WriteStringAsync("OK", cancellation).ConfigureAwait(false);
                             ws.Dispose();
                         }
                         throw new StarterException(StarterException.E_Exception.E_NoError); 
@@ -128,7 +129,7 @@ namespace GersangGameStarter
                  MessageBox.Show("Please Login Again");
                 try
                 {
-                    ws.Close();
+                    ws.CloseAsync();
                 }
                 catch
                 { }
