@@ -101,6 +101,7 @@ namespace GersangGameStarter
                         if (ws != null)
                         {
                             await ws.WriteStringAsync("OK", cancellation).ConfigureAwait(false);
+                            await ws.CloseAsync().ConfigureAwait(false);
                             ws.Dispose();
                         }
                         throw new StarterException(StarterException.E_Exception.E_NoError); 
