@@ -9,6 +9,8 @@ using vtortola.WebSockets;
 using Microsoft.Win32;
 using System.Windows.Forms;
 using System.Threading;
+using System.Configuration;
+using vtortola.WebSockets.Http;
 
 namespace GersangGameStarter
 {
@@ -51,6 +53,7 @@ namespace GersangGameStarter
                 CancellationTokenSource cancellation = new CancellationTokenSource();
                 IPEndPoint endpoint1 = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 1818);
                 var options = new WebSocketListenerOptions();
+                options.HttpAuthenticationHandler = (request, response) => Task.FromResult(request.Headers[RequestHeader.Origin] == ConfigurationManager.AppSettings["Origin"]);
                 var rfc6455 = new vtortola.WebSockets.Rfc6455.WebSocketFactoryRfc6455();
                 options.Standards.Add(rfc6455);
                 WebSocketListener server = new WebSocketListener(endpoint1, options);

@@ -18,6 +18,7 @@ namespace GersangGameStarter.Tests
         static readonly string GameFolder = Path.GetFullPath(Path.Combine(BuildFolder, "../../../../stubs/game"));
 
         Process starter;
+        string origin = "http://127.0.0.1:8000";
 
         public void Dispose()
         {
@@ -47,11 +48,12 @@ namespace GersangGameStarter.Tests
             return starter = Process.Start(info);
         }
 
-        static async Task<ClientWebSocket> Connect()
+        async Task<ClientWebSocket> Connect()
         {
             for (int attempt = 0; ; attempt++)
             {
                 var ws = new ClientWebSocket();
+                ws.Options.SetRequestHeader("Origin", origin);
                 try
                 {
                     await ws.ConnectAsync(new Uri("ws://127.0.0.1:1818"), CancellationToken.None);
@@ -66,7 +68,7 @@ namespace GersangGameStarter.Tests
         }
 
         // Sends the messages as the web page does; returns the starter's whole answer (null when none comes within 5 s).
-        static async Task<string> Login(string[] messages)
+        async Task<string> Login(string[] messages)
         {
             using (ClientWebSocket ws = await Connect())
             {
@@ -143,6 +145,14 @@ namespace GersangGameStarter.Tests
 
             Assert.NotEqual("OK", run.Answer);
             Assert.DoesNotContain("Run.exe", run.Output);
+        }
+
+        [Fact]
+        public async Task PageFromAnotherOriginCannotConnect()
+        {
+            origin = "http://127.0.0.1:8001";
+            StartStarter();
+            await Assert.ThrowsAsync<WebSocketException>(Connect);
         }
     }
 }
