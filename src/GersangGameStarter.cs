@@ -57,7 +57,7 @@ namespace GersangGameStarter
                 var rfc6455 = new vtortola.WebSockets.Rfc6455.WebSocketFactoryRfc6455();
                 options.Standards.Add(rfc6455);
                 WebSocketListener server = new WebSocketListener(endpoint1, options);
-                server.StartAsync();
+                server.StartAsync().GetAwaiter().GetResult();
                 Task serverTask = Task.Run(() => AcceptWebSocketClientsAsync(server, cancellation.Token));
                 Thread.Sleep(10000);
                 cancellation.Cancel();
