@@ -90,6 +90,7 @@ namespace GersangGameStarter
         {
             try
             {
+                m_strServer = m_strID = m_strPW = m_strAccountID = null;
                 while (ws.IsConnected && !cancellation.IsCancellationRequested)
                 {
                     string msg = await ws.ReadStringAsync(cancellation).ConfigureAwait(false);
