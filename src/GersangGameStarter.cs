@@ -223,6 +223,7 @@ namespace GersangGameStarter
             if (rk == null)
                 throw new StarterException(StarterException.E_Exception.E_NoPath);
             var getKey = rk.GetValue(GamePath);
+            rk.Close();
             if (getKey == null)
                 throw new StarterException(StarterException.E_Exception.E_NoPath);
             string realGamePath = getKey + @"\Run.exe";
