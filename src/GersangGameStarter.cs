@@ -51,12 +51,12 @@ namespace GersangGameStarter
                     bool isAdmin = principal.IsInRole(WindowsBuiltInRole.Administrator);
                 }
                 CancellationTokenSource cancellation = new CancellationTokenSource();
-                IPEndPoint endpoint1 = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 1818);
+                IPEndPoint endpoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 1818);
                 var options = new WebSocketListenerOptions();
                 options.HttpAuthenticationHandler = (request, response) => Task.FromResult(request.Headers[RequestHeader.Origin] == ConfigurationManager.AppSettings["Origin"]);
                 var rfc6455 = new vtortola.WebSockets.Rfc6455.WebSocketFactoryRfc6455();
                 options.Standards.Add(rfc6455);
-                WebSocketListener server = new WebSocketListener(endpoint1, options);
+                WebSocketListener server = new WebSocketListener(endpoint, options);
                 server.StartAsync().GetAwaiter().GetResult();
                 Task serverTask = Task.Run(() => AcceptWebSocketClientsAsync(server, cancellation.Token));
                 Thread.Sleep(10000);
@@ -185,11 +185,11 @@ namespace GersangGameStarter
 
             return true;
         }
-        private static void FindGamePathRegistry(string _strSeverType)
+        private static void FindGamePathRegistry(string _strServerType)
         {
             string path;
             string GamePath;
-            switch (_strSeverType)
+            switch (_strServerType)
             {
                 case "main":
                     {
@@ -212,7 +212,7 @@ namespace GersangGameStarter
                 default:
                     {
                         path = "Software\\Dralerel\\Gersang\\";
-                        path += _strSeverType;
+                        path += _strServerType;
                         GamePath = "InstallPath";
                         break;
                     }
