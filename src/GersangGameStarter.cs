@@ -188,32 +188,32 @@ namespace GersangGameStarter
         private static void FindGamePathRegistry(string _strServerType)
         {
             string path;
-            string GamePath;
+            string valueName;
             switch (_strServerType)
             {
                 case "main":
                     {
                         path = "Software\\Dralerel\\Gersang\\Korean";
-                        GamePath = "InstallPath";
+                        valueName = "InstallPath";
                         break;
                     }
                 case "test":
                     {
                         path = "Software\\Dralerel\\Gersang\\Korean";
-                        GamePath = "TestPath";
+                        valueName = "TestPath";
                         break;
                     }
                 case "inak":
                     {
                         path = "Software\\Dralerel\\Gersang\\Korean";
-                        GamePath = "RNDPath";
+                        valueName = "RNDPath";
                         break;
                     }
                 default:
                     {
                         path = "Software\\Dralerel\\Gersang\\";
                         path += _strServerType;
-                        GamePath = "InstallPath";
+                        valueName = "InstallPath";
                         break;
                     }
             }
@@ -222,11 +222,11 @@ namespace GersangGameStarter
             
             if (rk == null)
                 throw new StarterException(StarterException.E_Exception.E_NoPath);
-            var getKey = rk.GetValue(GamePath);
+            var installPath = rk.GetValue(valueName);
             rk.Close();
-            if (getKey == null)
+            if (installPath == null)
                 throw new StarterException(StarterException.E_Exception.E_NoPath);
-            string realGamePath = getKey + @"\Run.exe";
+            string realGamePath = installPath + @"\Run.exe";
             var fileInfo = new FileInfo(realGamePath);
             if (!fileInfo.Exists)
                 throw new StarterException(StarterException.E_Exception.E_NoPath, realGamePath);
