@@ -149,8 +149,8 @@ namespace GersangGameStarter
         {
             string[] stringSeparators = new string[] { "\t" };
 
-            string[] listst = _strKey.Split(stringSeparators, StringSplitOptions.None);
-            foreach (string _strMessage in listst)
+            string[] fields = _strKey.Split(stringSeparators, StringSplitOptions.None);
+            foreach (string _strMessage in fields)
             {
                 if (m_strServer == null)
                 {
