@@ -232,7 +232,6 @@ namespace GersangGameStarter
                 throw new StarterException(StarterException.E_Exception.E_NoPath, realGamePath);
 
             Process GameExecute = new Process();
-            string MyFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             if (m_strAccountID != null)
             {
                 GameExecute.StartInfo.Arguments = m_strID + "\t" + m_strPW + "\t" + m_strAccountID;
